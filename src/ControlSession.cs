@@ -34,6 +34,7 @@ namespace DllStrgRecordMan
             {
                 nSendSockBufferSize = (int)DEF_NETWORK.DEF_SEND_BUFFER_SIZE;
                 nRecvSockBufferSize = (int)DEF_NETWORK.DEF_RECV_BUFFER_SIZE;
+                m_tHeartbeat = GetTickCount();
 
                 ((StrgRecordMan)RecordMan).bExistCleanUp.WaitOne(10000);
 
