@@ -11,7 +11,7 @@ namespace DllStrgRecordMan
     public class SessionCenter
     {
         List<RecordSession> m_lstSession = new List<RecordSession>();
-        bool m_bRun = false;
+        public bool IsRunning { get; private set; }
 
         public void AddSession(RecordSession sess)
         {
@@ -42,25 +42,25 @@ namespace DllStrgRecordMan
 
         public void StartService()
         {
-            m_bRun = true;
+            IsRunning = true;
         }
 
         /// <summary>Closes every session locally, so no reconnect follows.</summary>
         public void StopService()
         {
-            m_bRun = false;
+            IsRunning = false;
             lock (m_lstSession)
                 DisConnectAll();
         }
 
         public void PauseService()
         {
-            m_bRun = false;
+            IsRunning = false;
         }
 
         public void ContinueService()
         {
-            m_bRun = true;
+            IsRunning = true;
         }
 
         void DisConnectAll()
