@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using CommonLib;
 using CommonLib.Control;
@@ -208,7 +209,15 @@ namespace Tests
             rig.ServiceOut.WaitFor("answer VIDEO_START");
             rig.Service.Execute("mute");
 
-            rig.HostOut.WaitFor("request RECORD_SERCVICE_CONNECT_STOP", 1, 45);
+            // Some of these are always pending when the link expires; the clear answers them NOERR.
+            DateTime end = DateTime.Now.AddSeconds(45);
+            while (rig.HostOut.Count("request RECORD_SERCVICE_CONNECT_STOP") == 0 && DateTime.Now < end)
+            {
+                rig.Execute("request CHECK_VERSION REC_FILE_DELETE");
+                Thread.Sleep(500);
+            }
+            rig.HostOut.WaitFor("request RECORD_SERCVICE_CONNECT_STOP");
+            rig.HostOut.WaitFor(@"response CHECK_VERSION REC_FILE_DELETE seq \d+ result NOERR");
             rig.HostOut.WaitFor("event UNIT_DEL_LOCK uid 5 param -1");
             rig.HostOut.WaitFor("request VIDEO_STOP NONE");
         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Example;
 using RecordServiceStub;
@@ -51,7 +52,7 @@ namespace Tests
         }
     }
 
-    /// <summary>The lines a program printed, with bounded waits for the ones a test expects.</summary>
+    /// <summary>The lines a program printed, with bounded waits for the ones that match a pattern.</summary>
     public class Lines : TextWriter
     {
         readonly List<string> m_lstLine = new List<string>();
@@ -76,7 +77,7 @@ namespace Tests
         public int Count(string text)
         {
             lock (m_lstLine)
-                return m_lstLine.Count(line => line.Contains(text));
+                return m_lstLine.Count(line => Regex.IsMatch(line, text));
         }
 
         /// <summary>Waits until at least count lines hold the text; fails past the bound.</summary>
