@@ -123,16 +123,18 @@ namespace NetServerLib
 
         void ReceiveLoop(Socket sock)
         {
-            byte[] chunk = new byte[64 * 1024];
             byte[] data = new byte[64 * 1024];
             int count = 0;
 
             while (true)
             {
+                if (count == data.Length)
+                    Array.Resize(ref data, data.Length * 2);
+
                 int n;
                 try
                 {
-                    n = sock.Receive(chunk);
+                    n = sock.Receive(data, count, data.Length - count, SocketFlags.None);
                 }
                 catch (Exception)
                 {
@@ -140,19 +142,15 @@ namespace NetServerLib
                 }
                 if (n <= 0)
                     break;
-
-                if (count + n > data.Length)
-                    Array.Resize(ref data, Math.Max(data.Length * 2, count + n));
-                Buffer.BlockCopy(chunk, 0, data, count, n);
                 count += n;
 
-                int len;
-                while ((len = ObjectConvert.GetFrameLength(data, count)) >= 0 && len <= count)
+                // Hand on every whole frame read so far, then keep the partial rest at the front.
+                int start = 0, len;
+                while ((len = ObjectConvert.GetFrameLength(data, start, count - start)) >= 0 && len <= count - start)
                 {
                     byte[] frame = new byte[len];
-                    Buffer.BlockCopy(data, 0, frame, 0, len);
-                    Buffer.BlockCopy(data, len, data, 0, count - len);
-                    count -= len;
+                    Buffer.BlockCopy(data, start, frame, 0, len);
+                    start += len;
 
                     RecvPacket packet = new RecvPacket(frame);
                     if (IsDoneRecvPacket(packet))
@@ -167,6 +165,8 @@ namespace NetServerLib
                         }
                     }
                 }
+                Buffer.BlockCopy(data, start, data, 0, count - start);
+                count -= start;
             }
 
             // Only a link that was not closed or replaced here counts as dropped by the peer.

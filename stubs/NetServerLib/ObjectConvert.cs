@@ -63,17 +63,17 @@ namespace NetServerLib
             }
         }
 
-        /// <summary>Length of the frame that starts the buffer, header included; -1 while the header is incomplete.</summary>
-        public static int GetFrameLength(byte[] buffer, int count)
+        /// <summary>Length of the frame that starts at offset, header included; -1 while the header is incomplete.</summary>
+        public static int GetFrameLength(byte[] buffer, int offset, int count)
         {
             if (count < HEADER_SIZE)
                 return -1;
-            return HEADER_SIZE + BitConverter.ToInt32(buffer, 0);
+            return HEADER_SIZE + BitConverter.ToInt32(buffer, offset);
         }
 
         public static bool CheckRecvPacket(RecvPacket packet)
         {
-            return packet.Buffer != null && GetFrameLength(packet.Buffer, packet.Buffer.Length) == packet.Buffer.Length;
+            return packet.Buffer != null && GetFrameLength(packet.Buffer, 0, packet.Buffer.Length) == packet.Buffer.Length;
         }
 
         public static BaseObj GetRecvData(RecvPacket packet)
