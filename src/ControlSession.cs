@@ -14,7 +14,7 @@ namespace DllStrgRecordMan
     /// </summary>
     public class ControlSession : RecordSession
     {
-        uint m_tHeartbeat = 0;
+        uint m_tHeartbeat = GetTickCount();
 
         public ControlSession(BaseMan baseMan) : base(baseMan)
         {
