@@ -895,7 +895,6 @@ private StrgRecordMan()
 
                         if (m_QueSendControlObj.Count <= 0 || m_bRecConnected == false)
                         {
-                            Thread.Sleep(10);
                             continue;
                         }
                         else
@@ -907,6 +906,9 @@ private StrgRecordMan()
                     {
                         if (bLocked)
                             Monitor.Exit(m_QueSendControlObj);
+                        // Wait with the queue unlocked, so that requests can be queued meanwhile.
+                        if (SendObj == null)
+                            Thread.Sleep(10);
                     }
 
                     if (m_bRecConnected == false)
