@@ -18,9 +18,14 @@ namespace Tests
     /// </summary>
     public static class Isolated
     {
+        // Mono can fail to create or unload domains on several threads at once.
+        static readonly object m_Lock = new object();
+
         public static void Run(Action body)
         {
-            AppDomain domain = AppDomain.CreateDomain(body.Method.Name, null, AppDomain.CurrentDomain.SetupInformation);
+            AppDomain domain;
+            lock (m_Lock)
+                domain = AppDomain.CreateDomain(body.Method.Name, null, AppDomain.CurrentDomain.SetupInformation);
             string error;
             try
             {
@@ -29,7 +34,8 @@ namespace Tests
             }
             finally
             {
-                try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
+                lock (m_Lock)
+                    try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
             }
             if (error != null)
                 throw new XunitException(error);
