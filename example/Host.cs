@@ -13,7 +13,7 @@ namespace Example
 {
     public class Host : IManInput
     {
-        const string USAGE = "usage: connect IP CONTROLPORT MEDIAPORT | add|update|delete UID UNIT_TYPE | request REQ_TYPE [SUB_REQ_TYPE] | media UID STREAM_TYPE | event EVENT_TYPE [UID] | pause | continue | status | stop | quit";
+        const string USAGE = "usage: connect IP CONTROLPORT MEDIAPORT | add|update|delete UID UNIT_TYPE | request REQ_TYPE [SUB_REQ_TYPE] [UID] | media UID STREAM_TYPE | event EVENT_TYPE [UID] | pause | continue | status | stop | quit";
 
         readonly TextWriter m_Out;
         int m_nSeqID = 0;
@@ -62,8 +62,9 @@ namespace Example
                 unit.m_nType = unitType;
                 Request(cmd == "add" ? REQ_TYPE.ADD_UNIT : cmd == "update" ? REQ_TYPE.UPDATE_UNIT : REQ_TYPE.DELETE_UNIT, sub, unit);
             }
-            else if (cmd == "request" && (arg.Length == 2 || arg.Length == 3 && Enum.TryParse(arg[2], true, out sub)) && Enum.TryParse(arg[1], true, out req))
-                Request(req, sub, null);
+            else if (cmd == "request" && arg.Length >= 2 && arg.Length <= 4 && Enum.TryParse(arg[1], true, out req)
+                && (arg.Length < 3 || Enum.TryParse(arg[2], true, out sub)) && (arg.Length < 4 || uint.TryParse(arg[3], out uid)))
+                Request(req, sub, arg.Length == 4 ? new MediaReq { m_nUID = uid, m_nVideoUID = uid } : null);
             else if (cmd == "media" && arg.Length == 3 && uint.TryParse(arg[1], out uid) && Enum.TryParse(arg[2], true, out stream))
                 ManInput.OnMedia(new MediaObj { m_nStreamType = stream, m_nUID = uid, m_Data = new byte[64] });
             else if (cmd == "event" && (arg.Length == 2 || arg.Length == 3 && uint.TryParse(arg[2], out uid)) && Enum.TryParse(arg[1], true, out evt))

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using CommonLib;
-using CommonLib.Control;
 using DllStrgRecordMan;
 using Xunit;
 
@@ -95,21 +94,14 @@ namespace Tests
             rig.HostOut.WaitFor("response SEARCH NONE seq 2 result NOERR");
 
             // Answered VIDEO_START and VIDEO_STOP keep the active list: only unit 5 stays to be stopped at the next login.
-            Video(rig, REQ_TYPE.VIDEO_START, 5, 100);
-            Video(rig, REQ_TYPE.VIDEO_START, 6, 101);
-            Video(rig, REQ_TYPE.VIDEO_STOP, 6, 102);
-            rig.HostOut.WaitFor("response VIDEO_STOP NONE seq 102 uid 6 result NOERR");
+            rig.Execute("request VIDEO_START NONE 5");
+            rig.Execute("request VIDEO_START NONE 6");
+            rig.Execute("request VIDEO_STOP NONE 6");
+            rig.HostOut.WaitFor("response VIDEO_START NONE seq 3 uid 5 result NOERR");
+            rig.HostOut.WaitFor("response VIDEO_STOP NONE seq 5 uid 6 result NOERR");
             rig.Connect();
             rig.HostOut.WaitFor("request VIDEO_STOP NONE seq 0 uid 5");
             Assert.Equal(1, rig.HostOut.Count("request VIDEO_STOP"));
-        }
-
-        static void Video(Rig rig, REQ_TYPE command, uint uid, uint seq)
-        {
-            RequestObj req = new RequestObj { m_nCommand = command, m_nSeqID = seq };
-            req.PushRequestor(MAN_TYPE.APPLICATION, seq);
-            req.m_lstData.Add(new MediaReq { m_nUID = uid, m_nVideoUID = uid });
-            rig.Host.ManInput.Request(req);
         }
 
         [Fact]
