@@ -942,7 +942,6 @@ private StrgRecordMan()
 
                         if (m_QueRecvControlObj.Count <= 0)
                         {
-                            Thread.Sleep(10);
                             continue;
                         }
                         else
@@ -954,6 +953,9 @@ private StrgRecordMan()
                     {
                         if (bLocked)
                             Monitor.Exit(m_QueRecvControlObj);
+                        // Wait with the queue unlocked, so that the receiving thread can queue meanwhile.
+                        if (baseObj == null)
+                            Thread.Sleep(10);
                     }
 
                     if (baseObj == null)
