@@ -192,7 +192,7 @@ namespace RecordServiceStub
         {
             Peer peer;
             lock (m_lstMedia)
-                peer = m_lstMedia.Find(p => p.Type == type);
+                peer = m_lstMedia.Find(p => p.Type == type && p.IsConnected);
             if (peer == null)
                 Print("no " + type + " connection");
             else
