@@ -219,6 +219,12 @@ private StrgRecordMan()
             m_RecvControlObjThread.Abort();
             m_RecvMediaEvent_Playback.Dispose();
 
+            m_ReqObjWaitThread.Abort();
+            if (m_RecServiceCheckTimer != null)
+                m_RecServiceCheckTimer.Dispose();
+            if (m_RecServiceHeartbeatTimer != null)
+                m_RecServiceHeartbeatTimer.Dispose();
+
             m_QueSendControlObj.Clear();
             m_QueRecvControlObj.Clear();
             m_QueSendMediaObj_Rec[0].Clear();
@@ -427,6 +433,11 @@ private StrgRecordMan()
                 case REQ_TYPE.RECORD_SERVICE_CONNECT:
                     {
                         ConnectToRecord(ReqObj);
+
+                        if (m_RecServiceCheckTimer != null)
+                            m_RecServiceCheckTimer.Dispose();
+                        if (m_RecServiceHeartbeatTimer != null)
+                            m_RecServiceHeartbeatTimer.Dispose();
 
                         m_RecServiceCheckTimer = new Timer(OnRecordServiceHeartBeatCheck);
                         m_RecServiceCheckTimer.Change(0, HEARTBEAT_CHECK_DURATION * MILLISECOND);
@@ -1023,7 +1034,7 @@ private StrgRecordMan()
                     if (sendObj != null)
                     {
                         // MediaQueue is full
-                        if (m_QueSendMediaObj_Rec[m_nQueSendIndex_Rec].Count == (MAX_MEDIAQUEUE_SIZE - 1) && sendObj != null)
+                        if (m_QueSendMediaObj_Rec[m_nQueSendIndex_Rec].Count >= (MAX_MEDIAQUEUE_SIZE - 1) && sendObj != null)
                         {
                             if (sendObj.m_nMediaType == MEDIA_TYPE.VIDEO_IFRAME && sendObj.m_nFrameType != FRAME_TYPE.END)
                             {
@@ -1078,7 +1089,7 @@ private StrgRecordMan()
                     if (sendObj != null)
                     {
                         // MediaQueue is full
-                        if (m_QueSendMediaObj_ESB[m_nQueSendIndex_ESB].Count == (MAX_MEDIAQUEUE_SIZE - 1) && sendObj != null)
+                        if (m_QueSendMediaObj_ESB[m_nQueSendIndex_ESB].Count >= (MAX_MEDIAQUEUE_SIZE - 1) && sendObj != null)
                         {
                             if (sendObj.m_nMediaType == MEDIA_TYPE.VIDEO_IFRAME && sendObj.m_nFrameType != FRAME_TYPE.END)
                             {
@@ -1127,9 +1138,10 @@ private StrgRecordMan()
                     MediaObj recvObj = m_QueRecvMediaObj_Playback[1 - m_nQueRecvIndex_Playback].Dequeue();
 
                     // MediaQueue is full
-                    if (m_QueRecvMediaObj_Playback[m_nQueRecvIndex_Playback].Count == (MAX_MEDIAQUEUE_SIZE - 1))
+                    if (m_QueRecvMediaObj_Playback[m_nQueRecvIndex_Playback].Count >= (MAX_MEDIAQUEUE_SIZE - 1))
                     {
-                        m_QueRecvMediaObj_Playback[m_nQueRecvIndex_Playback].Clear();
+                        lock (m_LockRecv_Playback)
+                            m_QueRecvMediaObj_Playback[m_nQueRecvIndex_Playback].Clear();
                         continue;
                     }
 

@@ -24,18 +24,23 @@ namespace Tests
             Assert.Equal(SERVICE_STATUS.RUN, man.Status);
 
             rig.Connect();
+            rig.Service.Execute("mute");
+            rig.Execute("request CHECK_VERSION");
+            rig.ServiceOut.WaitFor("request CHECK_VERSION");
             rig.Execute("event SERVICE_STOP");
             Assert.Equal(SERVICE_STATUS.STOP, man.Status);
             rig.ServiceOut.WaitFor("control connection closed");
             rig.ServiceOut.WaitFor("playback media connection closed");
             rig.ServiceOut.WaitFor("backup media connection closed");
 
-            // Closed here, so no redial follows; and a request now finds no link.
-            Thread.Sleep(3500);
+            // Closed here, so no redial follows and the pending request times out no more; a
+            // request now finds no link.
+            Thread.Sleep(7500);
             Assert.Equal(1, rig.ServiceOut.Count("control connection from"));
             Assert.Equal(0, rig.ServiceOut.Count("SERVICE_STOP"));
+            Assert.Equal(0, rig.HostOut.Count("response CHECK_VERSION"));
             rig.Execute("request SEARCH");
-            rig.HostOut.WaitFor("response SEARCH NONE seq 2 result ERR_RECORD_NOTCONNECT");
+            rig.HostOut.WaitFor("response SEARCH NONE seq 3 result ERR_RECORD_NOTCONNECT");
         }
 
         [Fact]
@@ -64,6 +69,13 @@ namespace Tests
             rig.ServiceOut.WaitFor("control requested");
             Assert.Equal(1, rig.ServiceOut.Count("control connection from"));
             Assert.Equal(2, rig.ServiceOut.Count("media connection from"));
+
+            // A second connect replaces the heartbeat timer: one heartbeat each 5 s, not two.
+            rig.Connect();
+            Thread.Sleep(1000);
+            int heartbeats = rig.ServiceOut.Count("request HEARTBEAT");
+            Thread.Sleep(5500);
+            Assert.Equal(heartbeats + 1, rig.ServiceOut.Count("request HEARTBEAT"));
         }
 
         [Fact]
