@@ -21,11 +21,12 @@ namespace DllStrgRecordMan
         }
 
         /// <summary>
-        /// Snapshot of the values, taken without the lock.
+        /// Snapshot of the values, taken under the lock.
         /// </summary>
         public List<MediaReq> ToList()
         {
-            return m_lstUnit.Values.ToList();
+            lock (m_lstUnit)
+                return m_lstUnit.Values.ToList();
         }
 
         /// <summary>

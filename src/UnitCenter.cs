@@ -28,12 +28,15 @@ namespace DllStrgRecordMan
         }
 
         /// <summary>
-        /// Returns keyed units followed by holidays, read without locks.
+        /// Returns keyed units followed by holidays, each read under its lock.
         /// </summary>
         public List<Unit> ToList()
         {
-            List<Unit> list = m_lstUnit.Values.ToList();
-            list.AddRange(m_lstHoliday);
+            List<Unit> list;
+            lock (m_lstUnit)
+                list = m_lstUnit.Values.ToList();
+            lock (m_lstHoliday)
+                list.AddRange(m_lstHoliday);
             return list;
         }
 
@@ -165,7 +168,7 @@ namespace DllStrgRecordMan
         }
 
         /// <summary>
-        /// The Holiday branch clears the list without taking its lock. Other types are collected
+        /// The Holiday branch clears the list under its lock. Other types are collected
         /// first and then removed, so the dictionary is not modified while it is being enumerated.
         /// </summary>
         public virtual void DeleteUnits(Type type)
@@ -174,7 +177,8 @@ namespace DllStrgRecordMan
             {
                 if (type == typeof(Holiday))
                 {
-                    m_lstHoliday.Clear();
+                    lock (m_lstHoliday)
+                        m_lstHoliday.Clear();
                 }
                 else
                 {

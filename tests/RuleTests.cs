@@ -65,6 +65,27 @@ namespace Tests
         }
 
         [Fact]
+        public void UnitCenterListsWhileAnotherThreadChangesTheUnits()
+        {
+            UnitCenter center = new UnitCenter();
+            DateTime end = DateTime.Now.AddSeconds(1);
+            Thread writer = new Thread(() =>
+            {
+                for (uint uid = 1; DateTime.Now < end; uid++)
+                {
+                    Unit unit = NewUnit(uid), holiday = new Holiday();
+                    center.AddUnit(ref unit);
+                    center.AddUnit(ref holiday);
+                    if (uid % 100 == 0)
+                        center.DeleteUnits(typeof(Holiday));
+                }
+            });
+            writer.Start();
+            while (writer.IsAlive)
+                center.ToList();
+        }
+
+        [Fact]
         public void MediaCenterKeysByVideoUidIgnoringZero()
         {
             MediaCenter center = new MediaCenter();
