@@ -51,23 +51,23 @@ namespace DllStrgRecordMan
 
 
         private Queue<MediaObj>[]   m_QueSendMediaObj_Rec      = null;   // Send Queue
-        private Queue<MediaObj>[]   m_QueSendMediaObj_ESB      = null;   // Send Queue
+        private Queue<MediaObj>[]   m_QueSendMediaObj_Backup   = null;   // Send Queue
 
         private Thread              m_SendMediaObjThread_Rec   = null;   // Thread
-        private Thread              m_SendMediaObjThread_ESB   = null;   // Thread
+        private Thread              m_SendMediaObjThread_Backup = null;   // Thread
 
         private uint     m_nQueSendIndex_Rec          = 0;      // Send Index
-        private uint     m_nQueSendIndex_ESB          = 0;
+        private uint     m_nQueSendIndex_Backup       = 0;
 
         private uint     m_SendCount_Rec              = 0;      // check Monitoring
-        private uint     m_SendCount_ESB              = 0;      //
+        private uint     m_SendCount_Backup           = 0;      //
         private uint     m_SendFailCount_Rec          = 0;      //
-        private uint     m_SendFailCount_ESB          = 0;      //
+        private uint     m_SendFailCount_Backup       = 0;      //
         private AutoResetEvent m_SendMediaEvent_Rec   = new AutoResetEvent(false);
-        private AutoResetEvent m_SendMediaEvent_ESB   = new AutoResetEvent(false);
+        private AutoResetEvent m_SendMediaEvent_Backup = new AutoResetEvent(false);
 
         private Object   m_LockSend_Rec               = 1; // Send Lock
-        private Object   m_LockSend_ESB               = 1; // Send Lock
+        private Object   m_LockSend_Backup            = 1; // Send Lock
 
 
         private Queue<MediaObj>[] m_QueRecvMediaObj_Playback      = null;   // Recv Queue
@@ -131,9 +131,9 @@ private StrgRecordMan()
             m_QueSendMediaObj_Rec[0] = new Queue<MediaObj>();
             m_QueSendMediaObj_Rec[1] = new Queue<MediaObj>();            
 
-            m_QueSendMediaObj_ESB    = new Queue<MediaObj>[2];
-            m_QueSendMediaObj_ESB[0] = new Queue<MediaObj>();
-            m_QueSendMediaObj_ESB[1] = new Queue<MediaObj>();
+            m_QueSendMediaObj_Backup    = new Queue<MediaObj>[2];
+            m_QueSendMediaObj_Backup[0] = new Queue<MediaObj>();
+            m_QueSendMediaObj_Backup[1] = new Queue<MediaObj>();
 
             m_QueRecvMediaObj_Playback    = new Queue<MediaObj>[2];
             m_QueRecvMediaObj_Playback[0] = new Queue<MediaObj>();
@@ -184,8 +184,8 @@ private StrgRecordMan()
             m_SendMediaObjThread_Rec = new Thread(new ThreadStart(OnSendMediaObjectProc_Rec));
             m_SendMediaObjThread_Rec.Start();
 
-            m_SendMediaObjThread_ESB = new Thread(new ThreadStart(OnSendMediaObjectProc_ESB));
-            m_SendMediaObjThread_ESB.Start();
+            m_SendMediaObjThread_Backup = new Thread(new ThreadStart(OnSendMediaObjectProc_Backup));
+            m_SendMediaObjThread_Backup.Start();
 
             m_SendControlObjThread = new Thread(new ThreadStart(OnSendControlObjectProc));
             m_SendControlObjThread.Start();
@@ -209,11 +209,11 @@ private StrgRecordMan()
             m_SessCenter.StopService();
 
             m_SendMediaObjThread_Rec.Abort();
-            m_SendMediaObjThread_ESB.Abort();
+            m_SendMediaObjThread_Backup.Abort();
             m_SendControlObjThread.Abort();
 
             m_SendMediaEvent_Rec.Dispose();
-            m_SendMediaEvent_ESB.Dispose();
+            m_SendMediaEvent_Backup.Dispose();
 
             m_RecvMediaObjThread_Playback.Abort();
             m_RecvControlObjThread.Abort();
@@ -229,8 +229,8 @@ private StrgRecordMan()
             m_QueRecvControlObj.Clear();
             m_QueSendMediaObj_Rec[0].Clear();
             m_QueSendMediaObj_Rec[1].Clear();
-            m_QueSendMediaObj_ESB[0].Clear();
-            m_QueSendMediaObj_ESB[1].Clear();
+            m_QueSendMediaObj_Backup[0].Clear();
+            m_QueSendMediaObj_Backup[1].Clear();
             m_QueRecvMediaObj_Playback[0].Clear();
             m_QueRecvMediaObj_Playback[1].Clear();
             return 0;
@@ -332,13 +332,13 @@ private StrgRecordMan()
                 }                
             }
 
-            NVRUtil.OutputDebugString(LIB_LEVEL.PERF, this, string.Format("[Send] Rec send[{0}]-fail[{1}] / Backup send[{2}]-fail[{3}] / Control send[{4}]-fail[{5}] [{6}]", m_SendCount_Rec, m_SendFailCount_Rec, m_SendCount_ESB, m_SendFailCount_ESB, m_SendCount_Control, m_SendFailCount_Control, (m_SendFailCount_Rec > 0) ? "ERROR" : ""));
+            NVRUtil.OutputDebugString(LIB_LEVEL.PERF, this, string.Format("[Send] Rec send[{0}]-fail[{1}] / Backup send[{2}]-fail[{3}] / Control send[{4}]-fail[{5}] [{6}]", m_SendCount_Rec, m_SendFailCount_Rec, m_SendCount_Backup, m_SendFailCount_Backup, m_SendCount_Control, m_SendFailCount_Control, (m_SendFailCount_Rec > 0) ? "ERROR" : ""));
             NVRUtil.OutputDebugString(LIB_LEVEL.PERF, this, string.Format("[Recv] Playback recv[{0}]-fail[{1}] / Control [{2}]", m_RecvCount_Playback, m_RecvFailCount_Playback, m_RecvCount_Control));
-            NVRUtil.OutputDebugString(LIB_LEVEL.PERF, this, string.Format("[Queue] Rec send[{0}][{1}] / Backup send[{2}][{3}] / Control send[{4}] recv[{5}]", m_QueSendMediaObj_Rec[0].Count, m_QueSendMediaObj_Rec[1].Count, m_QueSendMediaObj_ESB[0].Count, m_QueSendMediaObj_ESB[1].Count, m_QueSendControlObj.Count, m_QueRecvControlObj.Count));
+            NVRUtil.OutputDebugString(LIB_LEVEL.PERF, this, string.Format("[Queue] Rec send[{0}][{1}] / Backup send[{2}][{3}] / Control send[{4}] recv[{5}]", m_QueSendMediaObj_Rec[0].Count, m_QueSendMediaObj_Rec[1].Count, m_QueSendMediaObj_Backup[0].Count, m_QueSendMediaObj_Backup[1].Count, m_QueSendControlObj.Count, m_QueRecvControlObj.Count));
             m_SendCount_Rec = 0;
             m_SendFailCount_Rec = 0;
-            m_SendCount_ESB = 0;
-            m_SendFailCount_ESB = 0;
+            m_SendCount_Backup = 0;
+            m_SendFailCount_Backup = 0;
             m_SendCount_Control = 0;
             m_SendFailCount_Control = 0;
             m_RecvCount_Playback = 0;
@@ -594,7 +594,7 @@ private StrgRecordMan()
                     MediaObject.m_nStreamType == STREAM_TYPE.BACKUP_EVENT || 
                     MediaObject.m_nStreamType == STREAM_TYPE.FROMBACCAMEVENT)
             {
-                return EnqueueSendMediaObj_ESB(MediaObject);
+                return EnqueueSendMediaObj_Backup(MediaObject);
             }
             return 0;
         }
@@ -630,33 +630,33 @@ private StrgRecordMan()
             return 1;
         }
 
-        private int EnqueueSendMediaObj_ESB(MediaObj MediaObject)
+        private int EnqueueSendMediaObj_Backup(MediaObj MediaObject)
         {
             bool bLocked = false;
             try
             {
-                Monitor.Enter(m_LockSend_ESB, ref bLocked);
-                if(m_QueSendMediaObj_ESB[m_nQueSendIndex_ESB].Count < MAX_MEDIAQUEUE_SIZE)
+                Monitor.Enter(m_LockSend_Backup, ref bLocked);
+                if(m_QueSendMediaObj_Backup[m_nQueSendIndex_Backup].Count < MAX_MEDIAQUEUE_SIZE)
                 {
-                    m_QueSendMediaObj_ESB[m_nQueSendIndex_ESB].Enqueue(MediaObject);
-                    m_SendMediaEvent_ESB.Set();
-                    m_SendCount_ESB++;
+                    m_QueSendMediaObj_Backup[m_nQueSendIndex_Backup].Enqueue(MediaObject);
+                    m_SendMediaEvent_Backup.Set();
+                    m_SendCount_Backup++;
                 }
                 else
                 {
-                    m_SendFailCount_ESB++;
+                    m_SendFailCount_Backup++;
                     return 0;
                 }
             }
             catch (Exception ex)
             {
-                m_SendFailCount_ESB++;
+                m_SendFailCount_Backup++;
                 NVRUtil.OutputDebugString(LIB_LEVEL.ERR, this, string.Format("[OnMedia] m_QueSendMediaObj_Backup Error : {0}\n", ex.Message));
             }
             finally
             {
                 if (bLocked)
-                    Monitor.Exit(m_LockSend_ESB);
+                    Monitor.Exit(m_LockSend_Backup);
             }
             return 1;
         }
@@ -1062,34 +1062,34 @@ private StrgRecordMan()
             }
         }
 
-        public void OnSendMediaObjectProc_ESB()
+        public void OnSendMediaObjectProc_Backup()
         {
             // Loop
             while (true)
             {
-                m_SendMediaEvent_ESB.WaitOne();
+                m_SendMediaEvent_Backup.WaitOne();
 
                 bool bLocked = false;
                 try
                 {
-                    Monitor.Enter(m_LockSend_ESB, ref bLocked);
-                    m_nQueSendIndex_ESB = 1 - m_nQueSendIndex_ESB;
+                    Monitor.Enter(m_LockSend_Backup, ref bLocked);
+                    m_nQueSendIndex_Backup = 1 - m_nQueSendIndex_Backup;
                 }
                 finally
                 {
                     if (bLocked)
-                        Monitor.Exit(m_LockSend_ESB);
+                        Monitor.Exit(m_LockSend_Backup);
                 }
 
 
-                while (m_QueSendMediaObj_ESB[1 - m_nQueSendIndex_ESB].Count > 0)
+                while (m_QueSendMediaObj_Backup[1 - m_nQueSendIndex_Backup].Count > 0)
                 {
-                    MediaObj sendObj = m_QueSendMediaObj_ESB[1 - m_nQueSendIndex_ESB].Dequeue();
+                    MediaObj sendObj = m_QueSendMediaObj_Backup[1 - m_nQueSendIndex_Backup].Dequeue();
                     // Send to Process                
                     if (sendObj != null)
                     {
                         // MediaQueue is full
-                        if (m_QueSendMediaObj_ESB[m_nQueSendIndex_ESB].Count >= (MAX_MEDIAQUEUE_SIZE - 1) && sendObj != null)
+                        if (m_QueSendMediaObj_Backup[m_nQueSendIndex_Backup].Count >= (MAX_MEDIAQUEUE_SIZE - 1) && sendObj != null)
                         {
                             if (sendObj.m_nMediaType == MEDIA_TYPE.VIDEO_IFRAME && sendObj.m_nFrameType != FRAME_TYPE.END)
                             {
