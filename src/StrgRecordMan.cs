@@ -712,13 +712,13 @@ private StrgRecordMan()
                                         IManInputSink sink = GetInputSink(MAN_TYPE.APPLICATION);
                                         sink.OnEvent(evt);
 
-                                        RequestObj recStart = new RequestObj();
-                                        recStart.m_nCommand = REQ_TYPE.VIDEO_STOP;
-                                        recStart.m_lstData.Add(media);
+                                        RequestObj recStop = new RequestObj();
+                                        recStop.m_nCommand = REQ_TYPE.VIDEO_STOP;
+                                        recStop.m_lstData.Add(media);
 
                                         IManInput input = GetInput(MAN_TYPE.APPLICATION);
-                                        recStart.PushRequestor(MAN_TYPE.RECORD_MAN_IF, GetNextSeqID());
-                                        input.Request(recStart);
+                                        recStop.PushRequestor(MAN_TYPE.RECORD_MAN_IF, GetNextSeqID());
+                                        input.Request(recStop);
                                     }
 
                                     ClearQueSendControlObj();
