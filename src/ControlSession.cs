@@ -87,7 +87,7 @@ namespace DllStrgRecordMan
             uint cur = GetTickCount();
             uint diff = CommonUtil.Win32API.GetTickDiff(m_tHeartbeat, cur);
 
-            if (IsConnected && (uint)CommonUtil.Win32API.GetTickDiff(m_tHeartbeat, cur) > DEF_NETWORK.HEARTBEAT_TIME * 10)
+            if (IsConnected && diff > DEF_NETWORK.HEARTBEAT_TIME * 10)
             {
                 NVRUtil.OutputDebugString(ILevel.LV_ERROR, this, String.Format("[ERROR] RecordServiceHeartBeat is EXPIRED. Gap[{0}] HeartBeat[{1}] Cur[{2}]", diff, m_tHeartbeat, cur));
                 return true;
