@@ -22,7 +22,7 @@ namespace DllStrgRecordMan
         {
             // NONE is rejected, so a constructed session always has a real type to announce.
             if (type == ObjectConvert.MEDIA_SESSION_TYPE.NONE)
-                throw new MediaTypeException(String.Format("MediaSessType is None. Please set another value."));
+                throw new MediaTypeException("MediaSessType is None. Please set another value.");
 
             m_SessType = type;
         }

@@ -697,7 +697,7 @@ private StrgRecordMan()
                                 //Check User Account
                                 if (CheckUserInfo(userInfo))
                                 {
-                                    NVRUtil.OutputDebugString(LIB_LEVEL.GOOD, m_StrgRecordMan, string.Format("----------- Recording Service LogIn OK"));
+                                    NVRUtil.OutputDebugString(LIB_LEVEL.GOOD, m_StrgRecordMan, "----------- Recording Service LogIn OK");
 
                                     List<MediaReq> lstMedia = m_MediaCenter.ToList();
 
@@ -731,7 +731,7 @@ private StrgRecordMan()
                                 }
                                 else
                                 {
-                                    NVRUtil.OutputDebugString(LIB_LEVEL.WARN, this, string.Format("[ERROR] OnSendControlObjectProc() - CheckUserInfo fail"));
+                                    NVRUtil.OutputDebugString(LIB_LEVEL.WARN, this, "[ERROR] OnSendControlObjectProc() - CheckUserInfo fail");
                                 }
                                 return;
                             }
@@ -1042,7 +1042,7 @@ private StrgRecordMan()
                                 {
                                     if (m_bRecConnected)
                                     {
-                                        NVRUtil.OutputDebugString(LIB_LEVEL.WARN, this, string.Format("[ERROR] OnSendMediaObjectProc_Rec() 2 Retry Timeout "));
+                                        NVRUtil.OutputDebugString(LIB_LEVEL.WARN, this, "[ERROR] OnSendMediaObjectProc_Rec() 2 Retry Timeout ");
                                     }
                                 }
                             }
@@ -1053,7 +1053,7 @@ private StrgRecordMan()
                             {
                                 if (m_bRecConnected)
                                 {
-                                    NVRUtil.OutputDebugString(LIB_LEVEL.WARN, this, string.Format("[ERROR] OnSendMediaObjectProc_Rec() 2 Retry Timeout "));
+                                    NVRUtil.OutputDebugString(LIB_LEVEL.WARN, this, "[ERROR] OnSendMediaObjectProc_Rec() 2 Retry Timeout ");
                                 }
                             }
                         }
@@ -1095,7 +1095,7 @@ private StrgRecordMan()
                             {
                                 if (SendMedia(sendObj, MEDIA_SESSION_TYPE.backup) < 0)
                                 {
-                                    NVRUtil.OutputDebugString(LIB_LEVEL.WARN, this, string.Format("[ERROR] OnSendMediaObjectProc_Backup() 1 SendMedia fail"));
+                                    NVRUtil.OutputDebugString(LIB_LEVEL.WARN, this, "[ERROR] OnSendMediaObjectProc_Backup() 1 SendMedia fail");
                                 }
                             }
                         }
@@ -1103,7 +1103,7 @@ private StrgRecordMan()
                         {
                             if (SendMedia(sendObj, MEDIA_SESSION_TYPE.backup) < 0)
                             {
-                                NVRUtil.OutputDebugString(LIB_LEVEL.WARN, this, string.Format("[ERROR] OnSendMediaObjectProc_Backup() 2 SendMedia fail"));
+                                NVRUtil.OutputDebugString(LIB_LEVEL.WARN, this, "[ERROR] OnSendMediaObjectProc_Backup() 2 SendMedia fail");
                             }
                         }
                     }
