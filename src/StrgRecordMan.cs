@@ -1034,7 +1034,7 @@ private StrgRecordMan()
                     if (sendObj != null)
                     {
                         // MediaQueue is full
-                        if (m_QueSendMediaObj_Rec[m_nQueSendIndex_Rec].Count >= (MAX_MEDIAQUEUE_SIZE - 1) && sendObj != null)
+                        if (m_QueSendMediaObj_Rec[m_nQueSendIndex_Rec].Count >= (MAX_MEDIAQUEUE_SIZE - 1))
                         {
                             if (sendObj.m_nMediaType == MEDIA_TYPE.VIDEO_IFRAME && sendObj.m_nFrameType != FRAME_TYPE.END)
                             {
@@ -1089,7 +1089,7 @@ private StrgRecordMan()
                     if (sendObj != null)
                     {
                         // MediaQueue is full
-                        if (m_QueSendMediaObj_Backup[m_nQueSendIndex_Backup].Count >= (MAX_MEDIAQUEUE_SIZE - 1) && sendObj != null)
+                        if (m_QueSendMediaObj_Backup[m_nQueSendIndex_Backup].Count >= (MAX_MEDIAQUEUE_SIZE - 1))
                         {
                             if (sendObj.m_nMediaType == MEDIA_TYPE.VIDEO_IFRAME && sendObj.m_nFrameType != FRAME_TYPE.END)
                             {
