@@ -118,7 +118,7 @@ namespace DllStrgRecordMan
             }
         }
         
-private StrgRecordMan()
+        private StrgRecordMan()
         {
             m_nManType = MAN_TYPE.RECORD_MAN_IF;
             m_StrgRecordManInput = new RecordClientInput(this, MAN_TYPE.APPLICATION);
@@ -357,7 +357,7 @@ private StrgRecordMan()
 
         #region Request/Response Event
         public override int Request(RequestObj ReqObj)
-         {  // Request Object from Process
+        {  // Request Object from Process
             switch (ReqObj.m_nCommand)
             {
                 case REQ_TYPE.ADD_UNIT:
